@@ -324,12 +324,12 @@ namespace Evrerel.Core.RawSql.PostgreSQL
                 CheckIdentifier(f.Key);
                 if (cols.Length == 0)
                 {
-                    cols.AppendFormat("[{0}]", f.Key);
+                    cols.AppendFormat("{0}", f.Key);
                 }
                 else
                 {
                     cols.Append(",");
-                    cols.AppendFormat("[{0}]", f.Key);
+                    cols.AppendFormat("{0}", f.Key);
                 }
 
                 var valueParam = $"@{f.Key}";
@@ -382,12 +382,12 @@ namespace Evrerel.Core.RawSql.PostgreSQL
 
                 if (cols.Length == 0)
                 {
-                    cols.AppendFormat("[{0}]=@{0}", f.Key);
+                    cols.AppendFormat("{0}=@{0}", f.Key);
                 }
                 else
                 {
                     cols.Append(",");
-                    cols.AppendFormat("[{0}]=@{0}", f.Key);
+                    cols.AppendFormat("{0}=@{0}", f.Key);
                 }
 
                 var valueParam = $"@{f.Key}";
