@@ -177,7 +177,7 @@ namespace Evrerel.Core
                         databaseFacade.GetService<IRelationalConnection>(),
                         rawSqlCommand.ParameterValues,
                         null,
-                        databaseFacade.GetService<DbContext>(),
+                        databaseFacade.GetService<ICurrentDbContext>().Context,
                         null);
 
                 return rawSqlCommand.RelationalCommand.ExecuteReader(rc);
@@ -202,7 +202,7 @@ namespace Evrerel.Core
                         databaseFacade.GetService<IRelationalConnection>(),
                         rawSqlCommand.ParameterValues,
                         null,
-                        databaseFacade.GetService<DbContext>(),
+                        databaseFacade.GetService<ICurrentDbContext>().Context,
                         null);
 
                 return await rawSqlCommand.RelationalCommand.ExecuteReaderAsync(rc);
