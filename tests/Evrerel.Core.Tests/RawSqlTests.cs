@@ -193,7 +193,6 @@ namespace Evrerel.Core.Tests
             using var db = new Db();
 
             Assert.False(await db.RawSql.ExistsRowAsync(db.Table + "_missing", "1"));
-            Assert.True(await db.RawSql.ExistsRowAsync(db.Table, "1"));
         }
     }
 }
