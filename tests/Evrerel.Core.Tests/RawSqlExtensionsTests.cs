@@ -21,6 +21,16 @@ namespace Evrerel.Core.Tests
             Assert.Equal("System.String", (string)result["Columns"][0]["TypeFullName"]);
             Assert.Equal("a", (string)result["Table"][0]["name"]);
             Assert.Equal(JTokenType.Null, result["Table"][1]["name"].Type);
+
+            // Inside the caller's transaction the open connection is used and left open.
+            using (var tx = db.Context.Database.BeginTransaction())
+            {
+                db.Context.Database.ExecuteSqlRaw("insert into " + db.Table + " (id) values ('3')");
+                Assert.Equal(3, (await db.Context.Database.SqlQueryAsync("select id from " + db.Table))["Table"].Count());
+                Assert.Equal(3, db.Rows().Count);
+                tx.Rollback();
+            }
+            Assert.Equal(2, db.Rows().Count);
         }
 
         [Fact]

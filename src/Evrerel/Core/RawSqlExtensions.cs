@@ -11,7 +11,8 @@ namespace Evrerel.Core
 {
     /// <summary>
     /// Extension methods on a context's DatabaseFacade. They open the context's own DbConnection
-    /// and close it when done, whether or not the query fails.
+    /// through the context and close it when done, whether or not the query fails, unless it was
+    /// already open, e.g. in the caller's transaction.
     /// </summary>
     public static class RawSqlExtensions
     {
@@ -24,11 +25,11 @@ namespace Evrerel.Core
             JObject result = new JObject();
             JArray groups = new JArray();
             // The connection belongs to the context and is not disposed here. The finally only
-            // closes it, leaving the context able to reopen it.
+            // closes it if it was opened here, leaving the context able to reopen it.
             var conn = db.GetDbConnection();
             try
             {
-                await conn.OpenAsync();
+                await db.OpenConnectionAsync();
                 using (var command = conn.CreateCommand())
                 {
                     string query = sql;
@@ -79,9 +80,9 @@ namespace Evrerel.Core
             }
             finally
             {
-                // Runs even when OpenAsync or the reader throws, so a failed query does not leave
+                // Runs even when the open or the reader throws, so a failed query does not leave
                 // the shared connection open.
-                conn.Close();
+                db.CloseConnection();
             }
 
             return result;
@@ -97,7 +98,7 @@ namespace Evrerel.Core
             var conn = db.GetDbConnection();
             try
             {
-                await conn.OpenAsync();
+                await db.OpenConnectionAsync();
                 using (var command = conn.CreateCommand())
                 {
                     string query = sql;
@@ -134,7 +135,7 @@ namespace Evrerel.Core
             }
             finally
             {
-                conn.Close();
+                db.CloseConnection();
             }
 
             return groups;
@@ -219,7 +220,7 @@ namespace Evrerel.Core
             var conn = db.GetDbConnection();
             try
             {
-                await conn.OpenAsync();
+                await db.OpenConnectionAsync();
                 using (var command = conn.CreateCommand())
                 {
                     // The table name cannot be passed as a parameter, so it is validated and then
@@ -240,7 +241,7 @@ namespace Evrerel.Core
             }
             finally
             {
-                conn.Close();
+                db.CloseConnection();
             }
 
             return result.ToArray();
