@@ -359,7 +359,6 @@ namespace Evrerel.Core.RawSql.PostgreSQL
             // is reported first.
             string sql = string.Format(insertSql, CheckTableName(tableName), cols, values);
 
-            var parameter = sqlParams.ToArray();
             return await Context.Database.ExecuteSqlRawAsync(sql, sqlParams);
         }
 
@@ -429,7 +428,6 @@ namespace Evrerel.Core.RawSql.PostgreSQL
             }
             string sql = string.Format(updateSql, CheckTableName(tableName), cols, filters);
 
-            var parameter = sqlParams.ToArray();
             return await Context.Database.ExecuteSqlRawAsync(sql, sqlParams);
         }
 
@@ -473,7 +471,6 @@ namespace Evrerel.Core.RawSql.PostgreSQL
             }
             string sql = string.Format(deleteSql, CheckTableName(tableName), filters);
 
-            var parameter = sqlParams.ToArray();
             return await Context.Database.ExecuteSqlRawAsync(sql, sqlParams);
         }
 
