@@ -32,8 +32,7 @@ namespace Evrerel.Core
                 await db.OpenConnectionAsync();
                 using (var command = conn.CreateCommand())
                 {
-                    string query = sql;
-                    command.CommandText = query;
+                    command.CommandText = sql;
                     // A null or empty parameter array is allowed and simply adds nothing to the
                     // command.
                     if (sqlParams != null && sqlParams.Count() > 0)
@@ -101,8 +100,7 @@ namespace Evrerel.Core
                 await db.OpenConnectionAsync();
                 using (var command = conn.CreateCommand())
                 {
-                    string query = sql;
-                    command.CommandText = query;
+                    command.CommandText = sql;
                     if (sqlParams != null && sqlParams.Count() > 0)
                     {
                         command.Parameters.AddRange(sqlParams);

@@ -54,8 +54,7 @@ namespace Evrerel.Core.RawSql.PostgreSQL
                 await conn.OpenAsync();
                 using (var command = conn.CreateCommand())
                 {
-                    string query = sql;
-                    command.CommandText = query;
+                    command.CommandText = sql;
                     if (sqlParams != null && sqlParams.Count() > 0)
                     {
                         command.Parameters.AddRange(sqlParams);
@@ -118,8 +117,7 @@ namespace Evrerel.Core.RawSql.PostgreSQL
                 await conn.OpenAsync();
                 using (var command = conn.CreateCommand())
                 {
-                    string query = sql;
-                    command.CommandText = query;
+                    command.CommandText = sql;
                     if (sqlParams != null && sqlParams.Count() > 0)
                     {
                         command.Parameters.AddRange(sqlParams);
@@ -173,8 +171,7 @@ namespace Evrerel.Core.RawSql.PostgreSQL
                 conn.Open();
                 using (var command = conn.CreateCommand())
                 {
-                    string query = sql;
-                    command.CommandText = query;
+                    command.CommandText = sql;
                     if (sqlParams != null && sqlParams.Count() > 0)
                     {
                         command.Parameters.AddRange(sqlParams);
@@ -225,8 +222,7 @@ namespace Evrerel.Core.RawSql.PostgreSQL
                 await conn.OpenAsync();
                 using (var command = conn.CreateCommand())
                 {
-                    string query = sql;
-                    command.CommandText = query;
+                    command.CommandText = sql;
                     if (sqlParams != null && sqlParams.Count() > 0)
                     {
                         command.Parameters.AddRange(sqlParams);
