@@ -209,7 +209,7 @@ namespace Evrerel.Core.RawSql.PostgreSQL
                 conn.Close();
             }
 
-            return groups?.ToObject<IEnumerable<T>>();
+            return groups.ToObject<IEnumerable<T>>();
         }
         
 
@@ -341,8 +341,7 @@ namespace Evrerel.Core.RawSql.PostgreSQL
                 //更改引用类型默认为DBNull
                 if (f.Value is string && f.Value.ToString() == "" || f.Value == null)
                 {
-                    NpgsqlParameter p = new NpgsqlParameter(valueParam, DBNull.Value);
-                    sqlParams.Add(p);
+                    sqlParams.Add(new NpgsqlParameter(valueParam, DBNull.Value));
                 }
                 else
                 {
@@ -369,7 +368,7 @@ namespace Evrerel.Core.RawSql.PostgreSQL
             {
                 CheckIdentifier(f.Key);
                 //禁止更新id 、创建时间、创建用户
-                if (f.Key.Equals("Id", StringComparison.OrdinalIgnoreCase) || f.Key.Equals("CreateTime", StringComparison.OrdinalIgnoreCase) || f.Key.Equals("CreateUser", StringComparison.OrdinalIgnoreCase) == true)
+                if (f.Key.Equals("Id", StringComparison.OrdinalIgnoreCase) || f.Key.Equals("CreateTime", StringComparison.OrdinalIgnoreCase) || f.Key.Equals("CreateUser", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -389,8 +388,7 @@ namespace Evrerel.Core.RawSql.PostgreSQL
                 //更改引用类型默认为DBNull
                 if (f.Value is string && f.Value.ToString() == "" || f.Value == null)
                 {
-                    NpgsqlParameter p = new NpgsqlParameter(valueParam, DBNull.Value);
-                    sqlParams.Add(p);
+                    sqlParams.Add(new NpgsqlParameter(valueParam, DBNull.Value));
                 }
                 else
                 {
@@ -414,8 +412,7 @@ namespace Evrerel.Core.RawSql.PostgreSQL
                 //更改引用类型默认为DBNull
                 if (p.Value is string && p.Value.ToString() == "" || p.Value == null)
                 {
-                    NpgsqlParameter p1 = new NpgsqlParameter(valueParam, DBNull.Value);
-                    sqlParams.Add(p1);
+                    sqlParams.Add(new NpgsqlParameter(valueParam, DBNull.Value));
                 }
                 else
                 {
@@ -457,8 +454,7 @@ namespace Evrerel.Core.RawSql.PostgreSQL
                 //更改引用类型默认为DBNull
                 if (p.Value is string && p.Value.ToString() == "" || p.Value == null)
                 {
-                    NpgsqlParameter p1 = new NpgsqlParameter(valueParam, DBNull.Value);
-                    sqlParams.Add(p1);
+                    sqlParams.Add(new NpgsqlParameter(valueParam, DBNull.Value));
                 }
                 else
                 {
