@@ -145,10 +145,10 @@ namespace Evrerel.Core
         /// </summary>
         public static async Task<IEnumerable<T>> SqlQueryAsync<T>(this DatabaseFacade db, string sql, params DbParameter[] sqlParams) where T : class
         {
-            var jObj = await db.SqlQueryAsJsonArrayAsync(sql, sqlParams);
-            if (jObj != null)
+            var rows = await db.SqlQueryAsJsonArrayAsync(sql, sqlParams);
+            if (rows != null)
             {
-                return jObj.ToObject<IEnumerable<T>>();
+                return rows.ToObject<IEnumerable<T>>();
             }
             return default;
         }
